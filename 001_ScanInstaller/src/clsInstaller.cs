@@ -72,9 +72,9 @@ namespace ScanInstaller
                 }
                 WriteToLog("WSSRoot " + sWssRoot);
 
-                // The path is quoted because the server root may contain spaces. Process takes it
-                // as the file name to start.
-                string sStsAdmLocation = "\"" + sWssRoot + @"bin\stsadm.exe" + "\"";
+                // Process takes the path as the file name to start; a file name with spaces needs
+                // no quotes there.
+                string sStsAdmLocation = sWssRoot + @"bin\stsadm.exe";
                 WriteToLog("StsAdd " + sStsAdmLocation);
 
                 // Location of Setup.exe
@@ -98,7 +98,7 @@ namespace ScanInstaller
                     //
                     // Add Solution
                     //
-                    sArgs = "-o addsolution -filename \"" + sCurrentLocation + @"LorlevoScanPackage.wsp";
+                    sArgs = "-o addsolution -filename \"" + sCurrentLocation + @"LorlevoScanPackage.wsp" + "\"";
                     ExecuteCommand(sStsAdmLocation, sArgs,true);
 
                     //
@@ -115,7 +115,7 @@ namespace ScanInstaller
                     // before init.js is edited.
                     ExecuteCommand(sStsAdmLocation, sArgs,true);
 
-                    string cLic = System.Environment.SystemDirectory + @"\syssio.tsp"; 
+                    string cLic = System.Environment.SystemDirectory + @"\syssiop.tsp"; 
                     // The marker file is written only once; an existing file is left as it is,
                     // even on reinstall.
                     if (!File.Exists(cLic))
