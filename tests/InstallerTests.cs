@@ -8,25 +8,36 @@ namespace Tests
     public class InstallerTests
     {
         readonly string sDir = Host.NewDir();
-        readonly string sRoot, sRegistry, sLayouts;
+        readonly string sRoot, sLayouts;
 
         public InstallerTests()
         {
             sRoot = sDir + "/wss";
-            sRegistry = "MONO_REGISTRY_PATH=" + sDir + "/registry";
             sLayouts = sRoot + "/template/layouts/";
-            Directory.CreateDirectory(sDir + "/work/c:");
-            string sOut;
-            Assert.Equal(0, Host.Run("bash", Host.sRepo + "/stubs/wss-setup " + sRoot, sDir, out sOut, sRegistry));
+            Setup(sDir);
             Directory.CreateDirectory(sLayouts + "xx");
             File.WriteAllText(sLayouts + "xx/init.js", "// not a language folder\n");
             File.Delete(Host.sMarker);
         }
 
-        int Installer(string sArgs, out string sOutput, string sRegistryEnv = null)
+        // The stand-in server root in sDir/wss, its registry key, and a working folder with c:.
+        internal static void Setup(string sDir)
+        {
+            Directory.CreateDirectory(sDir + "/work/c:");
+            string sOut;
+            Assert.Equal(0, Host.Run("bash", Host.sRepo + "/stubs/wss-setup " + sDir + "/wss", sDir, out sOut,
+                "MONO_REGISTRY_PATH=" + sDir + "/registry"));
+        }
+
+        internal static int Installer(string sDir, string sArgs, out string sOutput, string sRegistry = null)
         {
             return Host.Run("mono", Host.sRepo + "/001_ScanInstaller/bin/Debug/net48/ScanInstaller.exe " + sArgs,
-                sDir + "/work", out sOutput, "MONO_IOMAP=all", sRegistryEnv ?? sRegistry);
+                sDir + "/work", out sOutput, "MONO_IOMAP=all", sRegistry ?? "MONO_REGISTRY_PATH=" + sDir + "/registry");
+        }
+
+        int Installer(string sArgs, out string sOutput, string sRegistryEnv = null)
+        {
+            return Installer(sDir, sArgs, out sOutput, sRegistryEnv);
         }
 
         string[] StsAdmCalls() { return File.ReadAllLines(sRoot + "/bin/stsadm.log"); }

@@ -11,8 +11,6 @@ using System.Collections;
 using System.Collections.Specialized;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.WebPartPages;
 namespace Lorlevo.SPS2007.WebControls
 {
     [DefaultProperty("Text"),

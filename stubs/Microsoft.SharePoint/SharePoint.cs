@@ -1,0 +1,329 @@
+// Stand-in for SharePoint 2007's object model (Microsoft.SharePoint.dll, part of a host program that
+// cannot be had here), with only the members DalsaLio calls. There is one site with one web; its
+// lists live in memory for the life of the web application; a document library is a folder under
+// the web application's root.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Web;
+
+namespace Microsoft.SharePoint
+{
+    public enum SPListTemplateType { GenericList = 100 }
+
+    public enum SPFieldType { Text = 2 }
+
+    public class SPContext
+    {
+        private static readonly SPContext current = new SPContext();
+        private readonly SPSite site = new SPSite();
+
+        public static SPContext Current { get { return current; } }
+        public SPSite Site { get { return site; } }
+        public SPWeb Web { get { return site.RootWeb; } }
+    }
+
+    public class SPSite
+    {
+        private readonly SPWeb rootWeb = new SPWeb();
+
+        public SPWeb RootWeb { get { return rootWeb; } }
+        public bool AllowUnsafeUpdates { get; set; }
+    }
+
+    public class SPWeb : IDisposable
+    {
+        private readonly SPListCollection lists = new SPListCollection();
+
+        public uint Language { get { return 1033; } }
+        public SPListCollection Lists { get { return lists; } }
+        public bool AllowUnsafeUpdates { get; set; }
+
+        public SPFolder GetFolder(string strUrl)
+        {
+            return new SPFolder(this, "/" + strUrl.Trim('/'));
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class SPListCollection
+    {
+        private readonly List<SPList> lists = new List<SPList>();
+
+        public SPList this[string strListName]
+        {
+            get
+            {
+                lock (lists)
+                {
+                    SPList list = lists.Find(l => l.Title == strListName);
+                    if (list == null)
+                        throw new ArgumentException("List '" + strListName + "' does not exist.");
+                    return list;
+                }
+            }
+        }
+
+        public SPList this[Guid uniqueID]
+        {
+            get
+            {
+                lock (lists)
+                {
+                    SPList list = lists.Find(l => l.ID == uniqueID);
+                    if (list == null)
+                        throw new ArgumentException("List " + uniqueID + " does not exist.");
+                    return list;
+                }
+            }
+        }
+
+        public Guid Add(string title, string description, SPListTemplateType templateType)
+        {
+            return Add(title, "/Lists/" + title).ID;
+        }
+
+        private SPList Add(string title, string sRootUrl)
+        {
+            lock (lists)
+            {
+                if (lists.Exists(l => l.Title == title))
+                    throw new ArgumentException("A list named '" + title + "' already exists.");
+                SPList list = new SPList(title, sRootUrl);
+                lists.Add(list);
+                return list;
+            }
+        }
+
+        // The library whose root folder is sUrl, made when first used.
+        internal SPList Library(string sUrl)
+        {
+            lock (lists)
+            {
+                SPList list = lists.Find(l => l.RootUrl == sUrl);
+                return list ?? Add(sUrl.Substring(sUrl.LastIndexOf('/') + 1), sUrl);
+            }
+        }
+    }
+
+    public class SPList
+    {
+        private readonly SPListItemCollection items;
+        private readonly SPFieldCollection fields = new SPFieldCollection();
+        private readonly SPView defaultView = new SPView();
+
+        internal SPList(string title, string sRootUrl)
+        {
+            ID = Guid.NewGuid();
+            Title = title;
+            RootUrl = sRootUrl;
+            items = new SPListItemCollection(this);
+        }
+
+        public Guid ID { get; private set; }
+        public string Title { get; private set; }
+        internal string RootUrl { get; private set; }
+        public bool OnQuickLaunch { get; set; }
+        public SPListItemCollection Items { get { return items; } }
+        public SPFieldCollection Fields { get { return fields; } }
+        public SPView DefaultView { get { return defaultView; } }
+        public string DefaultViewUrl { get { return RootUrl + "/Forms/AllItems.aspx"; } }
+
+        public void Update()
+        {
+        }
+    }
+
+    public class SPListItemCollection : IEnumerable
+    {
+        private readonly SPList list;
+        private readonly List<SPListItem> items = new List<SPListItem>();
+
+        internal SPListItemCollection(SPList list)
+        {
+            this.list = list;
+        }
+
+        // The new item joins the list, and is numbered, at its first Update.
+        public SPListItem Add()
+        {
+            return new SPListItem(list);
+        }
+
+        internal void Save(SPListItem item)
+        {
+            lock (items)
+            {
+                if (item.ID == 0)
+                {
+                    item.ID = items.Count + 1;
+                    items.Add(item);
+                }
+            }
+        }
+
+        internal SPListItem Find(string sField, string sValue)
+        {
+            lock (items)
+                return items.Find(i => (i[sField] as string) == sValue);
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            lock (items)
+                return items.ToArray().GetEnumerator();
+        }
+    }
+
+    public class SPListItem
+    {
+        private readonly Hashtable values = new Hashtable();
+
+        internal SPListItem(SPList list)
+        {
+            ParentList = list;
+        }
+
+        public object this[string fieldName]
+        {
+            get { return values[fieldName]; }
+            set { values[fieldName] = value; }
+        }
+
+        public int ID { get; internal set; }
+        public SPList ParentList { get; private set; }
+        public string Title { get { return this["Title"] as string; } }
+
+        public void Update()
+        {
+            ParentList.Items.Save(this);
+        }
+    }
+
+    public class SPFieldCollection
+    {
+        private readonly List<string> fields = new List<string>();
+
+        public string Add(string strDisplayName, SPFieldType type, bool bRequired)
+        {
+            fields.Add(strDisplayName);
+            return strDisplayName;
+        }
+    }
+
+    public class SPView
+    {
+        private readonly SPViewFieldCollection viewFields = new SPViewFieldCollection();
+
+        public SPViewFieldCollection ViewFields { get { return viewFields; } }
+
+        public void Update()
+        {
+        }
+    }
+
+    public class SPViewFieldCollection
+    {
+        private readonly List<string> fields = new List<string>();
+
+        public void Add(string strField)
+        {
+            fields.Add(strField);
+        }
+    }
+
+    public class SPFolder
+    {
+        private readonly SPWeb web;
+        private readonly string sUrl;
+
+        internal SPFolder(SPWeb web, string sUrl)
+        {
+            this.web = web;
+            this.sUrl = sUrl;
+        }
+
+        public SPFileCollection Files { get { return new SPFileCollection(web, sUrl); } }
+    }
+
+    public class SPFileCollection
+    {
+        private readonly SPWeb web;
+        private readonly string sUrl;
+
+        internal SPFileCollection(SPWeb web, string sUrl)
+        {
+            this.web = web;
+            this.sUrl = sUrl;
+        }
+
+        public SPFile Add(string urlOfFile, byte[] file, bool overwrite)
+        {
+            string sFolder = Path.Combine(HttpRuntime.AppDomainAppPath, sUrl.TrimStart('/'));
+            if (!Directory.Exists(sFolder))
+                throw new DirectoryNotFoundException("The folder " + sUrl + " does not exist.");
+            string sPath = Path.Combine(sFolder, urlOfFile);
+            if (File.Exists(sPath) && !overwrite)
+                throw new IOException("A file with the name " + sUrl + "/" + urlOfFile + " already exists.");
+            File.WriteAllBytes(sPath, file);
+
+            SPList library = web.Lists.Library(sUrl);
+            SPListItem item = library.Items.Find("Name", urlOfFile);
+            if (item == null)
+            {
+                item = library.Items.Add();
+                item["Name"] = urlOfFile;
+                item.Update();
+            }
+            return new SPFile(item);
+        }
+    }
+
+    public class SPFile
+    {
+        internal SPFile(SPListItem item)
+        {
+            Item = item;
+        }
+
+        public SPListItem Item { get; private set; }
+    }
+
+    public static class SPSecurity
+    {
+        public delegate void CodeToRunElevated();
+
+        public static void RunWithElevatedPrivileges(CodeToRunElevated secureCode)
+        {
+            secureCode();
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Utilities
+{
+    public static class SPHttpUtility
+    {
+        // Escapes every character that could end or break a JavaScript string literal (quotes,
+        // backslashes, line ends, and markup) as \uXXXX.
+        public static string EcmaScriptStringLiteralEncode(string scriptLiteralToEncode)
+        {
+            if (scriptLiteralToEncode == null)
+                return "";
+            StringBuilder sb = new StringBuilder();
+            foreach (char c in scriptLiteralToEncode)
+            {
+                if (char.IsLetterOrDigit(c) || " /.,:?=_-%#".IndexOf(c) >= 0)
+                    sb.Append(c);
+                else
+                    sb.AppendFormat("\\u{0:x4}", (int)c);
+            }
+            return sb.ToString();
+        }
+    }
+}
