@@ -57,29 +57,22 @@ namespace Microsoft.SharePoint
 
         public SPList this[string strListName]
         {
-            get
-            {
-                lock (lists)
-                {
-                    SPList list = lists.Find(l => l.Title == strListName);
-                    if (list == null)
-                        throw new ArgumentException("List '" + strListName + "' does not exist.");
-                    return list;
-                }
-            }
+            get { return Find(l => l.Title == strListName, "List '" + strListName + "'"); }
         }
 
         public SPList this[Guid uniqueID]
         {
-            get
+            get { return Find(l => l.ID == uniqueID, "List " + uniqueID); }
+        }
+
+        private SPList Find(Predicate<SPList> match, string sList)
+        {
+            lock (lists)
             {
-                lock (lists)
-                {
-                    SPList list = lists.Find(l => l.ID == uniqueID);
-                    if (list == null)
-                        throw new ArgumentException("List " + uniqueID + " does not exist.");
-                    return list;
-                }
+                SPList list = lists.Find(match);
+                if (list == null)
+                    throw new ArgumentException(sList + " does not exist.");
+                return list;
             }
         }
 
@@ -239,40 +232,37 @@ namespace Microsoft.SharePoint
 
     public class SPFolder
     {
-        private readonly SPWeb web;
-        private readonly string sUrl;
-
         internal SPFolder(SPWeb web, string sUrl)
         {
-            this.web = web;
-            this.sUrl = sUrl;
+            Web = web;
+            Url = sUrl;
         }
 
-        public SPFileCollection Files { get { return new SPFileCollection(web, sUrl); } }
+        internal SPWeb Web { get; private set; }
+        internal string Url { get; private set; }
+        public SPFileCollection Files { get { return new SPFileCollection(this); } }
     }
 
     public class SPFileCollection
     {
-        private readonly SPWeb web;
-        private readonly string sUrl;
+        private readonly SPFolder folder;
 
-        internal SPFileCollection(SPWeb web, string sUrl)
+        internal SPFileCollection(SPFolder folder)
         {
-            this.web = web;
-            this.sUrl = sUrl;
+            this.folder = folder;
         }
 
         public SPFile Add(string urlOfFile, byte[] file, bool overwrite)
         {
-            string sFolder = Path.Combine(HttpRuntime.AppDomainAppPath, sUrl.TrimStart('/'));
+            string sFolder = Path.Combine(HttpRuntime.AppDomainAppPath, folder.Url.TrimStart('/'));
             if (!Directory.Exists(sFolder))
-                throw new DirectoryNotFoundException("The folder " + sUrl + " does not exist.");
+                throw new DirectoryNotFoundException("The folder " + folder.Url + " does not exist.");
             string sPath = Path.Combine(sFolder, urlOfFile);
             if (File.Exists(sPath) && !overwrite)
-                throw new IOException("A file with the name " + sUrl + "/" + urlOfFile + " already exists.");
+                throw new IOException("A file with the name " + folder.Url + "/" + urlOfFile + " already exists.");
             File.WriteAllBytes(sPath, file);
 
-            SPList library = web.Lists.Library(sUrl);
+            SPList library = folder.Web.Lists.Library(folder.Url);
             SPListItem item = library.Items.Find("Name", urlOfFile);
             if (item == null)
             {
