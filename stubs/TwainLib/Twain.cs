@@ -21,12 +21,11 @@ namespace TwainLib
     public class Twain
     {
         private const int iPageWidth = 85, iPageHeight = 110, iPages = 2;
-        private IntPtr hwndParent;
         private Form source;
 
+        // The stand-in source's window needs no parent window.
         public void Init(IntPtr hwndp)
         {
-            hwndParent = hwndp;
         }
 
         // There is one source, so there is nothing to choose.
