@@ -35,11 +35,6 @@ namespace Tests
                 sDir + "/work", out sOutput, "MONO_IOMAP=all", sRegistry ?? "MONO_REGISTRY_PATH=" + sDir + "/registry");
         }
 
-        int Installer(string sArgs, out string sOutput, string sRegistryEnv = null)
-        {
-            return Installer(sDir, sArgs, out sOutput, sRegistryEnv);
-        }
-
         string[] StsAdmCalls() { return File.ReadAllLines(sRoot + "/bin/stsadm.log"); }
         int Blocks(string sFile) { return Regex.Matches(File.ReadAllText(sFile), "//LorlevoScanner Start").Count; }
 
@@ -47,7 +42,7 @@ namespace Tests
         public void InstallDeploysAndAddsTheBlockOnce()
         {
             string sOriginal = File.ReadAllText(sLayouts + "1033/init.js"), sOut;
-            Assert.Equal(0, Installer("install", out sOut));
+            Assert.Equal(0, Installer(sDir, "install", out sOut));
             Assert.Equal(new[] {
                 "-o addsolution -filename LorlevoScanPackage.wsp",
                 "-o deploysolution -immediate -allowgacdeployment -allcontenturls -name LorlevoScanPackage.wsp",
@@ -58,7 +53,7 @@ namespace Tests
             Assert.Equal(0, Blocks(sLayouts + "xx/init.js"));
             Assert.False(File.Exists(sLayouts + "xx/init.js.original"));
 
-            Assert.Equal(0, Installer("install", out sOut));
+            Assert.Equal(0, Installer(sDir, "install", out sOut));
             Assert.Equal(1, Blocks(sLayouts + "1033/init.js"));
         }
 
@@ -66,8 +61,8 @@ namespace Tests
         public void UninstallRetractsAndRemovesTheBlock()
         {
             string sOriginal = File.ReadAllText(sLayouts + "1033/init.js"), sOut;
-            Installer("install", out sOut);
-            Assert.Equal(0, Installer("uninstall", out sOut));
+            Installer(sDir, "install", out sOut);
+            Assert.Equal(0, Installer(sDir, "uninstall", out sOut));
             Assert.Equal(new[] {
                 "-o retractsolution -name LorlevoScanPackage.wsp -immediate -allcontenturls",
                 "-o execadmsvcjobs",
@@ -82,7 +77,7 @@ namespace Tests
         public void WithoutTheServerInTheRegistryTheRunStops()
         {
             string sOut;
-            Assert.NotEqual(0, Installer("install", out sOut, "MONO_REGISTRY_PATH=" + sDir + "/empty"));
+            Assert.NotEqual(0, Installer(sDir, "install", out sOut, "MONO_REGISTRY_PATH=" + sDir + "/empty"));
             Assert.Contains("Probably you are trying to run this setup on machine without SPS/WSS installed", sOut);
             Assert.Contains("Can't read wss location from registry", File.ReadAllText(sDir + "/work/c:/LorlevoScanInstaller.log"));
             Assert.False(File.Exists(sRoot + "/bin/stsadm.log"));
@@ -92,10 +87,10 @@ namespace Tests
         public void TheTrialMarkerIsWrittenOnceOnly()
         {
             string sOut;
-            Installer("install", out sOut);
+            Installer(sDir, "install", out sOut);
             Assert.Equal("AQH12I65Y", File.ReadAllText(Host.sMarker).Trim());
             File.WriteAllText(Host.sMarker, "made earlier");
-            Installer("install", out sOut);
+            Installer(sDir, "install", out sOut);
             Assert.Equal("made earlier", File.ReadAllText(Host.sMarker));
         }
     }

@@ -198,13 +198,11 @@ namespace Microsoft.SharePoint
         }
     }
 
+    // An item takes a value under any field name, so a new field needs nothing kept.
     public class SPFieldCollection
     {
-        private readonly List<string> fields = new List<string>();
-
         public string Add(string strDisplayName, SPFieldType type, bool bRequired)
         {
-            fields.Add(strDisplayName);
             return strDisplayName;
         }
     }
@@ -220,13 +218,11 @@ namespace Microsoft.SharePoint
         }
     }
 
+    // Nothing here shows a view, so its fields need nothing kept.
     public class SPViewFieldCollection
     {
-        private readonly List<string> fields = new List<string>();
-
         public void Add(string strField)
         {
-            fields.Add(strField);
         }
     }
 
