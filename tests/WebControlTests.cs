@@ -131,7 +131,7 @@ namespace Tests
             Assert.Equal("", Error(sHtml));
             Assert.Equal("%PDF scanned", File.ReadAllText(sLibrary + "contract.pdf"));
             Assert.Equal("REDIR", Field(sHtml, "tbAction"));
-            Assert.Matches("^/Shared Documents/Forms/EditForm.aspx\\?ID=\\d+&Source=/Shared Documents/Forms/AllItems.aspx&RootFolder=/Shared Documents$",
+            Assert.Matches("^/Shared Documents/Forms/EditForm.aspx\\?ID=\\d+&Source=%2fShared\\+Documents%2fForms%2fAllItems.aspx&RootFolder=%2fShared\\+Documents$",
                 Field(sHtml, "tbUrl"));
             Assert.Contains("Upload completed.", sHtml);
         }

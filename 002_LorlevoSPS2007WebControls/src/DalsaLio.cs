@@ -177,45 +177,49 @@ namespace Lorlevo.SPS2007.WebControls
             string sException = "";
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
+                // Objects from SPContext keep the user's rights, so the site is opened again here.
+                using (SPSite elevatedSite = new SPSite(SPContext.Current.Site.ID))
+                {
 
-                SPWeb rootWeb;
-                try
-                {                    
-                    rootWeb = SPContext.Current.Site.RootWeb;
+                    SPWeb rootWeb;
                     try
-                    {
-                        adminList = rootWeb.Lists[sConfigName];
-                    }
-                    catch
-                    {
-                        adminList = null;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    sException = ex.Message;
-                    return;
-                }
-                if (adminList == null)
-                {
-                    try
-                    {
-                        adminList = CreateList();
+                    {                    
+                        rootWeb = elevatedSite.RootWeb;
+                        try
+                        {
+                            adminList = rootWeb.Lists[sConfigName];
+                        }
+                        catch
+                        {
+                            adminList = null;
+                        }
                     }
                     catch (Exception ex)
                     {
                         sException = ex.Message;
+                        return;
                     }
-                }
-                if (adminList != null)
-                {
-                    foreach (SPListItem settingItem in adminList.Items)
+                    if (adminList == null)
                     {
-                        //check value
-                        string sValue = "";
-                        if (settingItem["Value"] != null)
-                            sValue = settingItem["Value"].ToString();
-                        htSettings.Add(settingItem.Title, sValue);
+                        try
+                        {
+                            adminList = CreateList(elevatedSite);
+                        }
+                        catch (Exception ex)
+                        {
+                            sException = ex.Message;
+                        }
+                    }
+                    if (adminList != null)
+                    {
+                        foreach (SPListItem settingItem in adminList.Items)
+                        {
+                            //check value
+                            string sValue = "";
+                            if (settingItem["Value"] != null)
+                                sValue = settingItem["Value"].ToString();
+                            htSettings.Add(settingItem.Title, sValue);
+                        }
                     }
                 }
             }
@@ -262,9 +266,8 @@ namespace Lorlevo.SPS2007.WebControls
             if (!htSettings.Contains(sKey))
                 htSettings.Add(sKey, sValue);
         }
-        private SPList CreateList()
+        private SPList CreateList(SPSite site)
         {            
-            SPSite site = SPContext.Current.Site;
             site.AllowUnsafeUpdates = true;
             SPWeb rootWeb = site.RootWeb;
             rootWeb.AllowUnsafeUpdates = true;
@@ -376,8 +379,7 @@ namespace Lorlevo.SPS2007.WebControls
                 if (sSourceValue == "")
                     sSourceValue = this.Page.Request.QueryString["source"];
 
-                ViewState["EDITURL"] = sEditUrl + "EditForm.aspx?ID=" + spf.Item.ID.ToString() + "&Source=" + sSourceValue + "&RootFolder=" + rootFolder;
-                rootFolderWeb.Dispose();
+                ViewState["EDITURL"] = sEditUrl + "EditForm.aspx?ID=" + spf.Item.ID.ToString() + "&Source=" + HttpUtility.UrlEncode(sSourceValue) + "&RootFolder=" + HttpUtility.UrlEncode(rootFolder);
             }
             catch (Exception ex)
             {                

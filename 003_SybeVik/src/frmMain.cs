@@ -60,6 +60,8 @@ namespace SybeVik
         {
             mMultipleMode = bMultiple;
             mFilePath = sPath;
+            // The page's scanner object has no "-s", and lets the user choose the scanner each time.
+            mSelectScanner = true;
 
             if (mFilePath == "")
             {
@@ -185,13 +187,16 @@ namespace SybeVik
                 {
                     // The copy is made before GlobalFree releases the DIB that the GDI+ image was
                     // built from.
-                    Bitmap realBitmap = new Bitmap((Bitmap)m.Invoke(null, new object[] { gpdib }));
+                    Bitmap realBitmap;
+                    using (Bitmap gdiBitmap = (Bitmap)m.Invoke(null, new object[] { gpdib }))
+                        realBitmap = new Bitmap(gdiBitmap);
                     GlobalFree(dibhand);
                     dibhand = IntPtr.Zero;
                     return realBitmap;
                 }
             }
-            // Returns null when GDI+ fails or FromGDIplus cannot be found.
+            // Returns null when GDI+ fails or FromGDIplus cannot be found; the DIB is freed all the same.
+            GlobalFree(dibhand);
             return null;
         }
 
@@ -213,13 +218,14 @@ namespace SybeVik
                 case TwainCommand.CloseRequest:
                     EndingScan();
                     tw.CloseSrc();
-                    // Setting bClose ends the wait loop in RunTwain. CloseOk does not set it.
+                    // Setting bClose ends the wait loop in RunTwain.
                     bClose = true;
                     break;
 
                 case TwainCommand.CloseOk:
                     EndingScan();
                     tw.CloseSrc();
+                    bClose = true;
                     break;
 
                 case TwainCommand.TransferReady:
@@ -269,12 +275,14 @@ namespace SybeVik
                                     eps.Param[0] = new EncoderParameter(enc, (long) EncoderValue.FrameDimensionPage);
 
                                     finalImage.SaveAdd(otherImage, eps);            //ikinci resim eklendi
+                                    otherImage.Dispose();
                                 }
 
                                 if (k == pics.Count - 1)
                                 {
                                     eps.Param[0] = new EncoderParameter(enc, (long) EncoderValue.Flush);
                                     finalImage.SaveAdd(eps);
+                                    finalImage.Dispose();
                                 }
 
                             }
@@ -284,6 +292,7 @@ namespace SybeVik
                                 filename = mFilePath + DateTime.Now.Ticks.ToString() + ".tif";
                                 bmp = bitmapFromDIB((IntPtr)pics[k]);
                                 bmp.Save(filename, ImageFormat.Tiff);
+                                bmp.Dispose();
                             }
         }
 
@@ -427,16 +436,17 @@ namespace SybeVik
         /// <summary>
         /// Blocks the caller, pumping messages until the filter sets bClose. The filter is added
         /// before Acquire so that the source's messages are routed to it. If Acquire fails, the
-        /// loop is skipped.
+        /// filter is removed and the loop is skipped.
         /// </summary>
         public void RunTwain()
         {
             tw = new TwainLib.Twain();
             tw.Init(this.Handle);
-            tw.Select();
+            if (mSelectScanner) tw.Select();
 
             Application.AddMessageFilter(this);
             bClose = !tw.Acquire();
+            if (bClose) Application.RemoveMessageFilter(this);
             while (!bClose)
             {
                 Application.DoEvents();

@@ -18,22 +18,35 @@ namespace Microsoft.SharePoint
     public class SPContext
     {
         private static readonly SPContext current = new SPContext();
-        private readonly SPSite site = new SPSite();
+        private readonly SPSite site = new SPSite(SPSite.siteId);
 
         public static SPContext Current { get { return current; } }
         public SPSite Site { get { return site; } }
         public SPWeb Web { get { return site.RootWeb; } }
     }
 
-    public class SPSite
+    // Every SPSite opened on the one site's ID has the same root web, and holds nothing to release.
+    public class SPSite : IDisposable
     {
-        private readonly SPWeb rootWeb = new SPWeb();
+        internal static readonly Guid siteId = Guid.NewGuid();
+        private static readonly SPWeb rootWeb = new SPWeb();
 
+        public SPSite(Guid id)
+        {
+            if (id != siteId)
+                throw new FileNotFoundException("The site " + id + " could not be found.");
+        }
+
+        public Guid ID { get { return siteId; } }
         public SPWeb RootWeb { get { return rootWeb; } }
         public bool AllowUnsafeUpdates { get; set; }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class SPWeb : IDisposable
+    public class SPWeb
     {
         private readonly SPListCollection lists = new SPListCollection();
 
@@ -44,10 +57,6 @@ namespace Microsoft.SharePoint
         public SPFolder GetFolder(string strUrl)
         {
             return new SPFolder(this, "/" + strUrl.Trim('/'));
-        }
-
-        public void Dispose()
-        {
         }
     }
 
