@@ -446,7 +446,7 @@ namespace SybeVik
 
             Application.AddMessageFilter(this);
             bClose = !tw.Acquire();
-            if (bClose) Application.RemoveMessageFilter(this);
+            if (bClose) EndingScan();
             while (!bClose)
             {
                 Application.DoEvents();
