@@ -31,7 +31,7 @@ namespace Tests
 
         internal static int Installer(string sDir, string sArgs, out string sOutput, string sRegistry = null)
         {
-            return Host.Run("mono", Host.sRepo + "/001_ScanInstaller/bin/Debug/net48/ScanInstaller.exe " + sArgs,
+            return Host.Run("mono", Host.sRepo + "/ScanInstaller/bin/Debug/net48/ScanInstaller.exe " + sArgs,
                 sDir + "/work", out sOutput, "MONO_IOMAP=all", sRegistry ?? "MONO_REGISTRY_PATH=" + sDir + "/registry");
         }
 

@@ -25,7 +25,7 @@ namespace Tests
         [Fact]
         public void TheProgramScansOnlyIntoAPathThatExists()
         {
-            string sExe = Host.sRepo + "/003_SybeVik/bin/Debug/net48/SybeVik.exe", sOut;
+            string sExe = Host.sRepo + "/SybeVik/bin/Debug/net48/SybeVik.exe", sOut;
             Assert.NotEqual(0, Host.Run("mono", sExe + " -m", sDir, out sOut));
             Assert.Contains("Destionation path doesn't defined!", sOut);
             Assert.NotEqual(0, Host.Run("mono", sExe + " -s -path " + sDir + "/none", sDir, out sOut));

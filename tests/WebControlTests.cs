@@ -22,7 +22,7 @@ namespace Tests
         public WebHost()
         {
             host = Process.Start(new ProcessStartInfo("bash",
-                Host.sRepo + "/002_LorlevoSPS2007WebControls/example/start " + iPort + " " + sSite) { UseShellExecute = false });
+                Host.sRepo + "/LorlevoSPS2007WebControls/example/start " + iPort + " " + sSite) { UseShellExecute = false });
             for (int i = 0; ; i++)
             {
                 try
