@@ -64,8 +64,8 @@ namespace SybeVik
         private int Scan(string dir, bool multiPage)
         {
             // This constructor does not scan by itself, so RunTwain is called here.
-            SybeVik.frmMain idata = new SybeVik.frmMain(dir, multiPage);
-            idata.RunTwain();
+            frmMain scanForm = new frmMain(dir, multiPage);
+            scanForm.RunTwain();
             return 0;
         }
 
