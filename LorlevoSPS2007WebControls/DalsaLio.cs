@@ -151,14 +151,13 @@ namespace Lorlevo.SPS2007.WebControls
         {
             //fill resources
             XmlDocument xDoc = new XmlDocument();
-            string sPath = "", sEx;
+            string sPath = "";
             try
             {
                 sPath = this.Page.Server.MapPath("/_layouts/lorlevo_scan/");
             }
-            catch (Exception ex)
+            catch
             {
-                sEx = ex.Message;
             }
             if (File.Exists(sPath + SPContext.Current.Web.Language.ToString() + ".xml"))
                 xDoc.Load(sPath + SPContext.Current.Web.Language.ToString() + ".xml");
